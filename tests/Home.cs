@@ -1,0 +1,28 @@
+using System;
+using System.IO;
+using Xunit;
+
+// The tests share settings.ini and the environment, so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace NordeVan
+{
+    /// <summary>A fresh settings folder for the test run, and temporary folders.</summary>
+    internal static class Home
+    {
+        static Home()
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", NewDir());
+        }
+
+        public static string NewDir()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "nordevan-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
+        /// <summary>Touching this first makes Settings use the test run's own folder.</summary>
+        public static void Use() { }
+    }
+}
