@@ -54,10 +54,15 @@ namespace NordeVan
         {
             string url = Url;
             string self = typeof(Updater).Assembly.Location;
+            // The launcher that a self-update replaced could not be deleted while it ran. It may
+            // still be closing, and then a later run deletes it.
             try
             {
-                // The launcher that a self-update replaced could not be deleted while it ran.
                 File.Delete(self + ".old");
+            }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException) { }
+            try
+            {
                 Phase = Phase.Manifest;
                 try
                 {

@@ -80,6 +80,16 @@ namespace NordeVan
             Assert.Null(ServerStatus.Fetch("http://127.0.0.1:" + FreePort()));
         }
 
+        [Fact]
+        public void SiteIsTheManifestsElseTheUpdateServersHost()
+        {
+            Home.Use();
+            Settings.Set("url", "http://127.0.0.1:8765/updates/");
+            Assert.Equal("http://127.0.0.1:8765", Updater.SiteFor(null));
+            Assert.Equal("http://127.0.0.1:8765", Updater.SiteFor(new Manifest()));
+            Assert.Equal("https://site.test", Updater.SiteFor(new Manifest { Site = "https://site.test" }));
+        }
+
         internal static int FreePort()
         {
             TcpListener l = new TcpListener(IPAddress.Loopback, 0);
