@@ -17,7 +17,10 @@ namespace NordeVan
             File.WriteAllLines(accounts, new[] { "player secret", "rude secret banned", "abroad secret ip", "guesser secret" });
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
-            new Thread(() => LoginServer.Serve(listener, accounts)) { IsBackground = true }.Start();
+            // The key is made on this thread: Mono may fail to load a type ("Method has zero rva")
+            // when two threads first touch BouncyCastle at once.
+            var rsa = LoginServer.KeyPair();
+            new Thread(() => LoginServer.Serve(listener, rsa, accounts)) { IsBackground = true }.Start();
             return ((IPEndPoint)listener.LocalEndpoint).Port;
         }
 

@@ -34,15 +34,20 @@ namespace NordeVan.Stubs
             TcpListener listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
             Console.WriteLine("login server stand-in on 127.0.0.1:" + port + ", accounts in " + accounts);
-            Serve(listener, accounts);
+            Serve(listener, KeyPair(), accounts);
         }
 
-        /// <summary>Answers every connection on its own thread, for as long as the listener lives.</summary>
-        public static void Serve(TcpListener listener, string accounts)
+        /// <summary>The server's RSA key pair, 1024 bits with e = 65537 as the client expects.</summary>
+        public static AsymmetricCipherKeyPair KeyPair()
         {
             RsaKeyPairGenerator generator = new RsaKeyPairGenerator();
             generator.Init(new RsaKeyGenerationParameters(BigInteger.ValueOf(65537), Random, 1024, 80));
-            AsymmetricCipherKeyPair rsa = generator.GenerateKeyPair();
+            return generator.GenerateKeyPair();
+        }
+
+        /// <summary>Answers every connection on its own thread, for as long as the listener lives.</summary>
+        public static void Serve(TcpListener listener, AsymmetricCipherKeyPair rsa, string accounts)
+        {
             while (true)
             {
                 TcpClient client = listener.AcceptTcpClient();
