@@ -10,10 +10,7 @@ namespace NordeVan
     /// <summary>A fresh settings folder for the test run, and temporary folders.</summary>
     internal static class Home
     {
-        static Home()
-        {
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", NewDir());
-        }
+        static readonly string Config = NewDir();
 
         public static string NewDir()
         {
@@ -22,7 +19,10 @@ namespace NordeVan
             return dir;
         }
 
-        /// <summary>Touching this first makes Settings use the test run's own folder.</summary>
-        public static void Use() { }
+        /// <summary>Points Settings (under Mono) at the test run's own folder.</summary>
+        public static void Use()
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Config);
+        }
     }
 }
