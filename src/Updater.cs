@@ -76,7 +76,7 @@ namespace NordeVan
                 }
 
                 Manifest.Entry launcher = Manifest.Launcher;
-                if (launcher != null && !string.Equals(launcher.Md5, Md5(self), StringComparison.OrdinalIgnoreCase))
+                if (launcher != null && !HasMd5(self, launcher))
                 {
                     Phase = Phase.SelfUpdate;
                     Start(launcher.Size);
@@ -98,7 +98,7 @@ namespace NordeVan
                     CurrentFile = f.Path;
                     FileInfo file = new FileInfo(Local(f.Path));
                     if (!file.Exists || file.Length != f.Size
-                        || FullCheck && !string.Equals(f.Md5, Md5(file.FullName), StringComparison.OrdinalIgnoreCase))
+                        || FullCheck && !HasMd5(file.FullName, f))
                         stale.Add(f);
                     Interlocked.Increment(ref Done);
                 }
@@ -162,18 +162,19 @@ namespace NordeVan
                     Interlocked.Add(ref Done, n);
                 }
             }
-            if (!string.Equals(entry.Md5, Md5(part), StringComparison.OrdinalIgnoreCase))
+            if (!HasMd5(part, entry))
             {
                 File.Delete(part);
                 throw new UpdateException(Strings.T("upd.md5", entry.Path));
             }
         }
 
-        static string Md5(string path)
+        /// <summary>Whether the file's md5 is the one the manifest gives, in either case.</summary>
+        static bool HasMd5(string path, Manifest.Entry entry)
         {
             using (MD5 md5 = MD5.Create())
             using (FileStream s = File.OpenRead(path))
-                return BitConverter.ToString(md5.ComputeHash(s)).Replace("-", "").ToLowerInvariant();
+                return string.Equals(BitConverter.ToString(md5.ComputeHash(s)).Replace("-", ""), entry.Md5, StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>Reads a JSON document with the framework's serializer.</summary>
