@@ -243,7 +243,7 @@ namespace NordeVan
 
             #endregion
 
-            timer.Tick += delegate { Refresh_(); };
+            timer.Tick += delegate { RefreshView(); };
             ApplyTexts();
         }
 
@@ -344,7 +344,7 @@ namespace NordeVan
                 play.Enabled = File.Exists(GameExe());
                 if (play.Enabled) play.Focus();
             }
-            Refresh_();
+            RefreshView();
         }
 
         string GameExe()
@@ -355,7 +355,7 @@ namespace NordeVan
             return Path.Combine(updater.Root, exe.Replace('/', '\\'));
         }
 
-        void Refresh_()
+        void RefreshView()
         {
             Phase ph = updater.Phase;
             long done = Interlocked.Read(ref updater.Done);
@@ -461,7 +461,7 @@ namespace NordeVan
             // CRLF.
             text = text.Replace("\r\n", "\n").Replace("\n", "\r\n");
 
-            // Refresh_ calls this ten times a second. Skipping identical text avoids resetting the
+            // RefreshView calls this ten times a second. Skipping identical text avoids resetting the
             // scroll position and remeasuring.
             if (news.Text == text) return;
             news.Text = text;
@@ -489,7 +489,7 @@ namespace NordeVan
             accHint.Text = Strings.T("acc.hint");
             forget.Text = Strings.T("acc.remove");
             accEmpty.Text = Strings.T("acc.empty");
-            Refresh_();
+            RefreshView();
         }
 
         void LoadServerStatus()
@@ -661,14 +661,14 @@ namespace NordeVan
         {
             if (accountStatus == null || syncing) return;
             accountStatus = accountDetail = null;
-            Refresh_();
+            RefreshView();
         }
 
         void ShowAccountStatus(string text, string more)
         {
             accountStatus = text;
             accountDetail = more;
-            Refresh_();
+            RefreshView();
         }
 
         void Play()
