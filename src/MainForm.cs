@@ -360,9 +360,9 @@ namespace NordeVan
             Phase ph = updater.Phase;
             long done = Interlocked.Read(ref updater.Done);
             long total = Math.Max(1, Interlocked.Read(ref updater.Total));
-            // Integer percent clamped to 100, despite the "permille" name. Total is floored at 1
-            // so an unknown total never divides by zero. Example: 300 of 1200 bytes gives 25.
-            int permille = (int)Math.Min(100, done * 100 / total);
+            // Integer percent clamped to 100. Total is floored at 1 so an unknown total never
+            // divides by zero. Example: 300 of 1200 bytes gives 25.
+            int percent = (int)Math.Min(100, done * 100 / total);
 
             DateTime now = DateTime.UtcNow;
             double dt = (now - lastTick).TotalSeconds;
@@ -389,12 +389,12 @@ namespace NordeVan
                     break;
                 case Phase.SelfUpdate:
                     status.Text = Strings.T("st.self");
-                    bar.Value = permille;
+                    bar.Value = percent;
                     break;
                 case Phase.Scan:
-                    status.Text = Strings.T("st.scan", permille);
+                    status.Text = Strings.T("st.scan", percent);
                     detail.Text = updater.CurrentFile;
-                    bar.Value = permille;
+                    bar.Value = percent;
                     break;
                 case Phase.WaitGame:
                     status.Text = Strings.T("st.wait");
@@ -409,12 +409,12 @@ namespace NordeVan
                     // Files are being replaced, so Play is forced off on every tick of the
                     // download.
                     play.Enabled = false;
-                    status.Text = Strings.T("st.download", permille);
+                    status.Text = Strings.T("st.download", percent);
                     detail.Text = Strings.T("dl.detail",
                         Strings.Size(done), Strings.Size(total), Strings.Size((long)speed),
                         Strings.Eta(speed > 1 ? (total - done) / speed : double.NaN))
                         + "   ·   " + updater.CurrentFile;
-                    bar.Value = permille;
+                    bar.Value = percent;
                     break;
                 case Phase.Done:
                     status.Text = Strings.T("st.done");
