@@ -217,12 +217,12 @@ namespace NordeVan
             int n = raw.Length;
             // The running key starts from the word at n-8 and walks backward down to offset 4,
             // changing after each word. The frame must therefore be at least 12 bytes.
-            uint ecx = BitConverter.ToUInt32(raw, n - 8);
+            uint runningKey = BitConverter.ToUInt32(raw, n - 8);
             for (int i = n - 12; i >= 4; i -= 4)
             {
-                uint edx = BitConverter.ToUInt32(raw, i) ^ ecx;
-                ecx -= edx;
-                BitConverter.GetBytes(edx).CopyTo(raw, i);
+                uint word = BitConverter.ToUInt32(raw, i) ^ runningKey;
+                runningKey -= word;
+                BitConverter.GetBytes(word).CopyTo(raw, i);
             }
         }
 

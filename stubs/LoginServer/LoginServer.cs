@@ -204,15 +204,15 @@ namespace NordeVan.Stubs
         /// <summary>The inverse of LoginCheck.DecXorPass: a running key over the words from 4 on.</summary>
         static void EncXorPass(byte[] raw, int key)
         {
-            uint ecx = (uint)key;
+            uint runningKey = (uint)key;
             int i = 4;
             for (; i < raw.Length - 8; i += 4)
             {
-                uint edx = BitConverter.ToUInt32(raw, i);
-                ecx += edx;
-                BitConverter.GetBytes(edx ^ ecx).CopyTo(raw, i);
+                uint word = BitConverter.ToUInt32(raw, i);
+                runningKey += word;
+                BitConverter.GetBytes(word ^ runningKey).CopyTo(raw, i);
             }
-            BitConverter.GetBytes(ecx).CopyTo(raw, i);
+            BitConverter.GetBytes(runningKey).CopyTo(raw, i);
         }
 
         /// <summary>The inverse of LoginCheck.Unscramble: its steps undone in reverse order.</summary>
