@@ -707,7 +707,7 @@ namespace NordeVan
                 for (int i = 1; i <= 2 && r == LoginCheck.Result.Unreachable; i++)
                 {
                     updater.Log("login check " + host + ":" + port + " failed: " + why + ", retrying");
-                    System.Threading.Thread.Sleep(2000 * i);
+                    Thread.Sleep(2000 * i);
                     r = LoginCheck.Check(host, port, login, password, out why);
                 }
                 updater.Log("login check " + host + ":" + port + ": " + r + (why.Length > 0 ? " (" + why + ")" : ""));
