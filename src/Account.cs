@@ -25,10 +25,9 @@ namespace NordeVan
         /// <summary>The remembered password of a login, or "" when there is none.</summary>
         public static string PasswordOf(string login)
         {
-            List<KeyValuePair<string, string>> all = Settings.Read(AccountsFile);
-            int i = Settings.Find(all, login);
-            if (i < 0 || all[i].Value.Length == 0) return "";
-            byte[] plain = ProtectedData.Unprotect(Convert.FromBase64String(all[i].Value), null, DataProtectionScope.CurrentUser);
+            string stored = Settings.Get(AccountsFile, login);
+            if (string.IsNullOrEmpty(stored)) return "";
+            byte[] plain = ProtectedData.Unprotect(Convert.FromBase64String(stored), null, DataProtectionScope.CurrentUser);
             return Encoding.UTF8.GetString(plain);
         }
 
@@ -39,12 +38,7 @@ namespace NordeVan
             string value = keep && password.Length > 0
                 ? Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(password), null, DataProtectionScope.CurrentUser))
                 : "";
-            List<KeyValuePair<string, string>> all = Settings.Read(AccountsFile);
-            int i = Settings.Find(all, login);
-            KeyValuePair<string, string> line = new KeyValuePair<string, string>(login, value);
-            if (i >= 0) all[i] = line;
-            else all.Add(line);
-            Settings.Write(AccountsFile, all);
+            Settings.Set(AccountsFile, login, value);
         }
 
         public static void Forget(string login)

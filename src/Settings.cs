@@ -19,19 +19,31 @@ namespace NordeVan
 
         public static string Get(string key)
         {
-            List<KeyValuePair<string, string>> all = Read("settings.ini");
-            int i = Find(all, key);
-            return i >= 0 ? all[i].Value : null;
+            return Get("settings.ini", key);
         }
 
         public static void Set(string key, string value)
         {
-            List<KeyValuePair<string, string>> all = Read("settings.ini");
+            Set("settings.ini", key, value);
+        }
+
+        /// <summary>The value of a key in a file in Folder, or null.</summary>
+        public static string Get(string file, string key)
+        {
+            List<KeyValuePair<string, string>> all = Read(file);
+            int i = Find(all, key);
+            return i >= 0 ? all[i].Value : null;
+        }
+
+        /// <summary>Replaces the key's line in place, or adds it at the end.</summary>
+        public static void Set(string file, string key, string value)
+        {
+            List<KeyValuePair<string, string>> all = Read(file);
             int i = Find(all, key);
             KeyValuePair<string, string> line = new KeyValuePair<string, string>(key, value);
             if (i >= 0) all[i] = line;
             else all.Add(line);
-            Write("settings.ini", all);
+            Write(file, all);
         }
 
         /// <summary>The key=value lines of a file in Folder, in order; none when it is missing.</summary>
